@@ -9,7 +9,7 @@ namespace Torritix.Asimov.Transfer
     /// This class represents a BITS file transfer operation.
     /// </summary>
     /// <seealso cref="IFileTransferOperation" />
-    internal class BITSFileTransferOperation : IFileTransferOperation
+    internal class BITSFileTransferOperation : IFileTransferOperation, IDisposable
     {
         #region Constants
 
