@@ -131,6 +131,10 @@ namespace Torritix.Asimov.Transfer
         {
             string strFullPathLocal = Path.GetFullPath(strLocalPathName);
             CheckBeforeOperationCreation(objRemoteUri, strFullPathLocal);
+            if (CheckDuplicateOperation(strFullPathLocal))
+            {
+                return Task.FromResult<IFileTransferOperation>(null);
+            }
 
             switch (ProtocolMapper.GetProtocolType(objRemoteUri))
             {
