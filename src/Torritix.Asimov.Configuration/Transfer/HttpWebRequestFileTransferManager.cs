@@ -150,7 +150,7 @@ namespace Torritix.Asimov.Transfer
                         return segment.State;
                     }
 
-                    bytesDownloadedForSegment = segment.EndPosition - segment.StartPosition;
+                    bytesDownloadedForSegment = segment.EndPosition - segment.StartPosition + 1;
                     totalDownloaded = totalDownloaded + bytesDownloadedForSegment;
 
                     interruptFunction?.Invoke(new HttpWebRequestTransferProgress(remote, local, fileSize, totalDownloaded));
@@ -184,7 +184,7 @@ namespace Torritix.Asimov.Transfer
         /// <param name="wex"> Occured Web Exception</param>
         public WebExceptionStatus WebExceptionHandling(WebException wex)
         {
-            var response = (HttpWebResponse)wex.Response;
+            var response = wex.Response as HttpWebResponse;
 
             // Response can be null in some situations ... ex. 407, 503
             if (response == null)
@@ -255,7 +255,7 @@ namespace Torritix.Asimov.Transfer
             var remainder = fileSize % singamentSizetoDownLoad;
 
             _startPosition = 0;
-            _endPosition = singamentSizetoDownLoad;
+            _endPosition = singamentSizetoDownLoad - 1;
             _segments = new List<HttpWebResponseSegment>();
 
             if (!_downLoader.IsChunkDownloadSupported)
@@ -263,7 +263,7 @@ namespace Torritix.Asimov.Transfer
                 Logger.Debug("Chunk download not supported");
                 numberOfSegment = 1;
                 remainder = 0;
-                _endPosition = fileSize;
+                _endPosition = fileSize - 1;
             }
 
             for (long i = 0; i < numberOfSegment; i++)
@@ -276,7 +276,7 @@ namespace Torritix.Asimov.Transfer
 
             if (remainder > 0)
             {
-                var lastSegment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _startPosition + remainder };
+                var lastSegment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _startPosition + remainder - 1 };
                 _segments.Add(lastSegment);
             }
 
