@@ -39,7 +39,7 @@ namespace Torritix.Asimov.Transfer.Tests
             var remote = scheme == "ftp" ? this._server.Address : new Uri(this._remoteFolder + "/");
             foreach (string name in new[] { "small.txt", "large.bin" })
             {
-                var progress = new RecordingProgress();
+                var progress = new CountingProgress();
                 string local = Path.Combine(this._folder, scheme + name);
                 var operation = await this._manager.CreateOperationAsync(new Uri(remote, name), local, progress);
                 operation.Start();
@@ -47,7 +47,7 @@ namespace Torritix.Asimov.Transfer.Tests
                 Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
                 Assert.Equal(File.ReadAllBytes(Path.Combine(this._remoteFolder, name)), File.ReadAllBytes(local));
                 Assert.Equal(operation.TotalBytesToTransfer, operation.BytesTransferred);
-                TestSupport.WaitUntil(() => !progress.Bytes.IsEmpty);
+                TestSupport.WaitUntil(() => progress.Reports > 0);
             }
         }
 

@@ -31,14 +31,14 @@ namespace Torritix.Asimov.Transfer.Tests
 
             foreach (string name in new[] { "small.txt", "large.bin" })
             {
-                var progress = new RecordingProgress();
+                var progress = new CountingProgress();
                 var operation = await this._manager.CreateOperationAsync(new Uri(this._server.Address, name), Path.Combine(this._folder, name), progress);
                 operation.Start();
 
                 Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
                 Assert.Equal(this._server.Files["/" + name], File.ReadAllBytes(Path.Combine(this._folder, name)));
                 Assert.Equal(operation.TotalBytesToTransfer, operation.BytesTransferred);
-                Assert.NotEmpty(progress.Bytes);
+                TestSupport.WaitUntil(() => progress.Reports > 0);
             }
 
             Assert.Equal(new[] { "large.bin", "small.txt" }, Directory.GetFiles(this._folder).Select(Path.GetFileName).OrderBy(n => n));

@@ -70,49 +70,16 @@ namespace Torritix.Asimov.Transfer.Tests
 
         private void Serve(TcpClient client)
         {
+            client.NoDelay = true;
             using (client)
             using (var stream = client.GetStream())
             {
                 try
                 {
                     var reader = new StreamReader(stream, Encoding.ASCII);
-                    string target = reader.ReadLine().Split(' ')[1];
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+                    for (string request = reader.ReadLine(); request != null; request = reader.ReadLine())
                     {
-                        headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
-                    }
-
-                    string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(this.User + ":" + this.Password));
-                    string given;
-                    headers.TryGetValue(this.AsProxy ? "Proxy-Authorization" : "Authorization", out given);
-                    byte[] body;
-                    if (this.User != null && given != expected)
-                    {
-                        Respond(stream, this.AsProxy ? "407 Proxy Authentication Required" : "401 Unauthorized",
-                            (this.AsProxy ? "Proxy-Authenticate" : "WWW-Authenticate") + ": Basic realm=\"test\"\r\n");
-                    }
-                    else if (!this.Files.TryGetValue(new Uri(new Uri("http://host/"), target).AbsolutePath, out body))
-                    {
-                        Respond(stream, "404 Not Found", string.Empty);
-                    }
-                    else if (headers.ContainsKey("Range"))
-                    {
-                        string[] range = headers["Range"].Substring("bytes=".Length).Split('-');
-                        long from = long.Parse(range[0]);
-                        long to = Math.Min(long.Parse(range[1]), body.Length - 1);
-                        if (from >= body.Length)
-                        {
-                            Respond(stream, "416 Range Not Satisfiable", "Content-Range: bytes */" + body.Length + "\r\n");
-                        }
-                        else
-                        {
-                            this.Send(stream, "206 Partial Content", "Content-Range: bytes " + from + "-" + to + "/" + body.Length + "\r\n", body, from, to - from + 1);
-                        }
-                    }
-                    else
-                    {
-                        this.Send(stream, "200 OK", string.Empty, body, 0, body.Length);
+                        this.Answer(stream, reader, request.Split(' ')[1]);
                     }
                 }
                 catch (IOException)
@@ -122,15 +89,59 @@ namespace Torritix.Asimov.Transfer.Tests
             }
         }
 
+        /// <summary>
+        /// Answers a request, keeping the connection open as HTTP/1.1 does.
+        /// </summary>
+        private void Answer(Stream stream, StreamReader reader, string target)
+        {
+            var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            for (string line = reader.ReadLine(); !string.IsNullOrEmpty(line); line = reader.ReadLine())
+            {
+                headers[line.Substring(0, line.IndexOf(':'))] = line.Substring(line.IndexOf(':') + 1).Trim();
+            }
+
+            string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(this.User + ":" + this.Password));
+            string given;
+            headers.TryGetValue(this.AsProxy ? "Proxy-Authorization" : "Authorization", out given);
+            byte[] body;
+            if (this.User != null && given != expected)
+            {
+                Respond(stream, this.AsProxy ? "407 Proxy Authentication Required" : "401 Unauthorized",
+                    (this.AsProxy ? "Proxy-Authenticate" : "WWW-Authenticate") + ": Basic realm=\"test\"\r\n");
+            }
+            else if (!this.Files.TryGetValue(new Uri(new Uri("http://host/"), target).AbsolutePath, out body))
+            {
+                Respond(stream, "404 Not Found", string.Empty);
+            }
+            else if (headers.ContainsKey("Range"))
+            {
+                string[] range = headers["Range"].Substring("bytes=".Length).Split('-');
+                long from = long.Parse(range[0]);
+                long to = Math.Min(long.Parse(range[1]), body.Length - 1);
+                if (from >= body.Length)
+                {
+                    Respond(stream, "416 Range Not Satisfiable", "Content-Range: bytes */" + body.Length + "\r\n");
+                }
+                else
+                {
+                    this.Send(stream, "206 Partial Content", "Content-Range: bytes " + from + "-" + to + "/" + body.Length + "\r\n", body, from, to - from + 1);
+                }
+            }
+            else
+            {
+                this.Send(stream, "200 OK", string.Empty, body, 0, body.Length);
+            }
+        }
+
         private static void Respond(Stream stream, string status, string headers)
         {
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + headers + "Content-Length: 0\r\nConnection: close\r\n\r\n");
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + headers + "Content-Length: 0\r\n\r\n");
             stream.Write(head, 0, head.Length);
         }
 
         private void Send(Stream stream, string status, string headers, byte[] body, long offset, long count)
         {
-            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + headers + "Accept-Ranges: bytes\r\nContent-Length: " + count + "\r\nConnection: close\r\n\r\n");
+            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\n" + headers + "Accept-Ranges: bytes\r\nContent-Length: " + count + "\r\n\r\n");
             stream.Write(head, 0, head.Length);
             for (long sent = 0; sent < count; sent += 64 * 1024)
             {

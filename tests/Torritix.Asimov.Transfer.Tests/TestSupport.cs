@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -9,18 +8,20 @@ using Xunit;
 namespace Torritix.Asimov.Transfer.Tests
 {
     /// <summary>
-    /// Records what an operation reports.
+    /// Counts the reports of an operation.
     /// </summary>
-    internal sealed class RecordingProgress : IProgress<IFileTransferOperation>
+    internal sealed class CountingProgress : IProgress<IFileTransferOperation>
     {
-        public ConcurrentQueue<long> Bytes { get; } = new ConcurrentQueue<long>();
+        private int _reports;
 
-        public Action<IFileTransferOperation> OnReport { get; set; }
+        public int Reports
+        {
+            get { return this._reports; }
+        }
 
         public void Report(IFileTransferOperation value)
         {
-            this.Bytes.Enqueue(value.BytesTransferred);
-            this.OnReport?.Invoke(value);
+            Interlocked.Increment(ref this._reports);
         }
     }
 
