@@ -255,7 +255,8 @@ namespace SharpBits.Base
             else if (this.ProxySettings?.ProxyUsage == ProxyUsage.Override)
             {
                 var proxy = new WebProxy(this.ProxySettings.ProxyList, false, (this.ProxySettings.BypassList ?? string.Empty).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-                proxy.Credentials = this.MakeCredentials(proxy.Address, AuthenticationTarget.Proxy);
+                // Mono's HttpWebRequest looks up the proxy's credentials under the request's own address.
+                proxy.Credentials = this.MakeCredentials(request.RequestUri, AuthenticationTarget.Proxy);
                 request.Proxy = proxy;
             }
         }

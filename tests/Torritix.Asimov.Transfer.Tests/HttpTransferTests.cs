@@ -70,6 +70,21 @@ namespace Torritix.Asimov.Transfer.Tests
         }
 
         [Fact]
+        public async Task ProxyCredentials_ReachAProxyThatAsksForBasicAuthentication()
+        {
+            this._server.AsProxy = true;
+            this._server.User = "proxy-user";
+            this._server.Password = "pr0xy";
+            this._server.Files["/proxied.bin"] = TestSupport.RandomBytes(1000);
+            var operation = await this._manager.CreateOperationAsync(new Uri("http://downloads.invalid/proxied.bin"), Path.Combine(this._folder, "proxied.bin"), null);
+            operation.Proxy = new WebProxy(this._server.Address) { Credentials = new NetworkCredential("proxy-user", "pr0xy") };
+            operation.Start();
+
+            Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
+            Assert.Equal(this._server.Files["/proxied.bin"], File.ReadAllBytes(Path.Combine(this._folder, "proxied.bin")));
+        }
+
+        [Fact]
         public async Task Cancel_OfARunningDownload_EndsCanceledAndLeavesNoFile()
         {
             this._server.PauseMilliseconds = 50;
