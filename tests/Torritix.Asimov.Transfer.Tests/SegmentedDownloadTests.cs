@@ -5,6 +5,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Torritix.Asimov.Update;
 using Xunit;
 
@@ -90,6 +91,27 @@ namespace Torritix.Asimov.Transfer.Tests
 
             HttpWebRequestFileTransferManager.RetryDownload();
             Assert.Equal(WebExceptionStatus.Success, this._manager.DownLoad("test", remote, local));
+        }
+
+        [Fact]
+        public void Cancellation_WhileTheOnlySegmentIsWritten_ReturnsRequestCanceled()
+        {
+            this._server.Files["/one.bin"] = TestSupport.RandomBytes(1024 * 1024);
+            this._server.Release = new ManualResetEventSlim();
+            var download = Task.Run(() => this._manager.DownLoad("test", new Uri(this._server.Address, "one.bin"), Path.Combine(this._folder, "one.bin")));
+            Assert.True(this._server.Held.Wait(30000));
+
+            HttpWebRequestFileTransferManager.CancelDownload();
+            this._server.Release.Set();
+
+            try
+            {
+                Assert.Equal(WebExceptionStatus.RequestCanceled, download.Result);
+            }
+            finally
+            {
+                HttpWebRequestFileTransferManager.RetryDownload();
+            }
         }
 
         [Fact]

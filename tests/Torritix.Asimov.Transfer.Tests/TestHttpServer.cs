@@ -40,6 +40,13 @@ namespace Torritix.Asimov.Transfer.Tests
         /// </summary>
         public int PauseMilliseconds { get; set; }
 
+        /// <summary>
+        /// When set, an answer to a Range request sends its first 64 KB piece, sets <see cref="Held"/> and waits for this.
+        /// </summary>
+        public ManualResetEventSlim Release { get; set; }
+
+        public ManualResetEventSlim Held { get; } = new ManualResetEventSlim();
+
         public Uri Address
         {
             get { return new Uri("http://127.0.0.1:" + ((IPEndPoint)this._listener.LocalEndpoint).Port + "/"); }
@@ -147,6 +154,11 @@ namespace Torritix.Asimov.Transfer.Tests
             {
                 stream.Write(body, (int)(offset + sent), (int)Math.Min(64 * 1024, count - sent));
                 Thread.Sleep(this.PauseMilliseconds);
+                if (this.Release != null && status.StartsWith("206"))
+                {
+                    this.Held.Set();
+                    this.Release.Wait();
+                }
             }
         }
     }

@@ -155,6 +155,11 @@ namespace Torritix.Asimov.Transfer
 
                     interruptFunction?.Invoke(new HttpWebRequestTransferProgress(remote, local, fileSize, totalDownloaded));
                 }
+
+                if (StopDownload)
+                {
+                    return webExceptionStatus = WebExceptionStatus.RequestCanceled;
+                }
             }
             catch (WebException webex)
             {
