@@ -157,7 +157,15 @@ namespace Torritix.Asimov.Transfer
                 _res = (HttpWebResponse) objHttpWebRequest.GetResponse();
             }
 
-            _fileStream = new FileStream(outputFile, FileMode.Create);
+            try
+            {
+                _fileStream = new FileStream(outputFile, FileMode.Create);
+            }
+            catch (Exception)
+            {
+                _res?.Close();
+                throw;
+            }
         }
         #endregion
 
@@ -324,6 +332,7 @@ namespace Torritix.Asimov.Transfer
         {
             var buff = new byte[ReadBufferBytes];
             var bytesCopied = 0;
+            _fileStream.Position = segment.StartPosition;
             while ((bytesCopied = segment.SegmentStream.Read(buff, 0, buff.Length)) > 0)
             {
                 if (this.Stop)

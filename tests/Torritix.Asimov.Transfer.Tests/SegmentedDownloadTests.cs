@@ -115,6 +115,21 @@ namespace Torritix.Asimov.Transfer.Tests
         }
 
         [Fact]
+        public void TwoDownloadsAtOnce_EachWritesItsOwnFile()
+        {
+            this._server.Release = new ManualResetEventSlim();
+            string local = Path.Combine(this._folder, "http.bin");
+            var download = Task.Run(() => this._manager.DownLoad("test", new Uri(this._server.Address, "file.bin"), local));
+            Assert.True(this._server.Held.Wait(30000));
+
+            Assert.Equal(WebExceptionStatus.Success, new HttpWebRequestFileTransferManager().DownLoad("test", new Uri(this._remoteFolder + "/file.bin"), Path.Combine(this._folder, "share.bin")));
+            this._server.Release.Set();
+
+            Assert.Equal(WebExceptionStatus.Success, download.Result);
+            Assert.Equal(this._server.Files["/file.bin"], File.ReadAllBytes(local));
+        }
+
+        [Fact]
         public void Proxy_WithAProtectedPassword_CarriesTheRequests()
         {
             this._server.AsProxy = true;

@@ -93,10 +93,11 @@ namespace Torritix.Asimov.Transfer
             long totalDownloaded = 0;
             long fileSize = 0;
             var webExceptionStatus = WebExceptionStatus.Success;
+            HttpWebRequestFileTransferOperation downLoader = null;
 
             try
             {
-                _downLoader = new HttpWebRequestFileTransferOperation(remote.ToString(), local, proxy);
+                _downLoader = downLoader = new HttpWebRequestFileTransferOperation(remote.ToString(), local, proxy);
 
                 Logger.Info($"Starting Download of : {remote}");
 
@@ -105,14 +106,14 @@ namespace Torritix.Asimov.Transfer
 
                 if (isFtp)
                 {
-                    fileSize = _downLoader.FtpFileSize;
+                    fileSize = downLoader.FtpFileSize;
                 }
                 else
                 {
-                    fileSize = _downLoader.FileSize;
+                    fileSize = downLoader.FileSize;
                 }
 
-                DetermineNumberOfSegments(fileSize);
+                DetermineNumberOfSegments(fileSize, downLoader);
 
                 foreach (var segment in _segments)
                 {
@@ -134,15 +135,15 @@ namespace Torritix.Asimov.Transfer
 
                     if (isLocalFileSystem)
                     {
-                        _downLoader.DownloadLocalFileStream(segment, proxy);
+                        downLoader.DownloadLocalFileStream(segment, proxy);
                     }
                     else if (isFtp)
                     {
-                        _downLoader.DownloadFtpFileStream(segment, proxy);
+                        downLoader.DownloadFtpFileStream(segment, proxy);
                     }
                     else
                     {
-                        _downLoader.DownloadStream(segment, proxy);
+                        downLoader.DownloadStream(segment, proxy);
                     }
 
                     if (segment.State != WebExceptionStatus.Success)
@@ -177,7 +178,7 @@ namespace Torritix.Asimov.Transfer
             }
             finally
             {
-                _downLoader?.Dispose();
+                downLoader?.Dispose();
             }
 
             return webExceptionStatus;
@@ -251,7 +252,7 @@ namespace Torritix.Asimov.Transfer
             return segmentSize;
         }
 
-        private void DetermineNumberOfSegments(long fileSize)
+        private void DetermineNumberOfSegments(long fileSize, HttpWebRequestFileTransferOperation downLoader)
         {
             Logger.Info($"Determining the number of segment. Content length is : {fileSize} bytes");
 
@@ -263,7 +264,7 @@ namespace Torritix.Asimov.Transfer
             _endPosition = singamentSizetoDownLoad - 1;
             _segments = new List<HttpWebResponseSegment>();
 
-            if (!_downLoader.IsChunkDownloadSupported)
+            if (!downLoader.IsChunkDownloadSupported)
             {
                 Logger.Debug("Chunk download not supported");
                 numberOfSegment = 1;
