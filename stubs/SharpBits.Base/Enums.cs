@@ -27,6 +27,7 @@ namespace SharpBits.Base
 
     public enum ProxyUsage
     {
+        Preconfig,
         NoProxy,
         Override
     }

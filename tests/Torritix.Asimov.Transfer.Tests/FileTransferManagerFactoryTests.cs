@@ -1,4 +1,5 @@
 using System;
+using SharpBits.Base;
 using Xunit;
 
 namespace Torritix.Asimov.Transfer.Tests
@@ -14,6 +15,17 @@ namespace Torritix.Asimov.Transfer.Tests
             Assert.NotSame(manager, FileTransferManagerFactory.GetTransferManager("factory-other-app"));
             Assert.Throws<ArgumentNullException>(() => FileTransferManagerFactory.GetTransferManager(string.Empty));
             Assert.Throws<ArgumentNullException>(() => FileTransferManagerFactory.GetTransferManager(null));
+        }
+
+        [Fact]
+        public void GetTransferManager_LeavesTheBitsJobsOfOtherApplicationsAlone()
+        {
+            var job = new BitsManager().CreateJob("Other application", JobType.Download);
+
+            FileTransferManagerFactory.GetTransferManager("factory-jobs-app");
+
+            Assert.Equal(JobState.Suspended, job.State);
+            job.Cancel();
         }
     }
 }

@@ -76,12 +76,37 @@ namespace Torritix.Asimov.Transfer.Tests
             this._server.User = "proxy-user";
             this._server.Password = "pr0xy";
             this._server.Files["/proxied.bin"] = TestSupport.RandomBytes(1000);
-            var operation = await this._manager.CreateOperationAsync(new Uri("http://downloads.invalid/proxied.bin"), Path.Combine(this._folder, "proxied.bin"), null);
-            operation.Proxy = new WebProxy(this._server.Address) { Credentials = new NetworkCredential("proxy-user", "pr0xy") };
-            operation.Start();
+            var credential = new NetworkCredential("proxy-user", "pr0xy");
 
-            Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
-            Assert.Equal(this._server.Files["/proxied.bin"], File.ReadAllBytes(Path.Combine(this._folder, "proxied.bin")));
+            // The credential itself, and a cache that holds it for Basic under the proxy's address.
+            foreach (ICredentials credentials in new ICredentials[] { credential, new CredentialCache { { this._server.Address, "Basic", credential } } })
+            {
+                var operation = await this._manager.CreateOperationAsync(new Uri("http://downloads.invalid/proxied.bin"), Path.Combine(this._folder, "proxied.bin"), null);
+                operation.Proxy = new WebProxy(this._server.Address) { Credentials = credentials };
+                operation.Start();
+
+                Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
+                Assert.Equal(this._server.Files["/proxied.bin"], File.ReadAllBytes(Path.Combine(this._folder, "proxied.bin")));
+            }
+        }
+
+        [Fact]
+        public async Task NoProxySet_GoesThroughTheDefaultProxy()
+        {
+            this._server.Files["/default.bin"] = TestSupport.RandomBytes(1000);
+            var defaultProxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy(this._server.Address);
+            try
+            {
+                var operation = await this._manager.CreateOperationAsync(new Uri("http://downloads.invalid/default.bin"), Path.Combine(this._folder, "default.bin"), null);
+                operation.Start();
+
+                Assert.Equal(TransferOperationStatus.Completed, TestSupport.WaitForEnd(operation));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = defaultProxy;
+            }
         }
 
         [Fact]

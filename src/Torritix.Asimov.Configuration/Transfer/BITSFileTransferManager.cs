@@ -104,7 +104,10 @@ namespace Torritix.Asimov.Transfer
 
                         // BITS job cannot be started here as we need to set the authentication first, which happens after this function call returns.
 
-                        this._fileTransferOperations.Insert(0, fileTransferOperation);
+                        lock (this._fileTransferOperations)
+                        {
+                            this._fileTransferOperations.Insert(0, fileTransferOperation);
+                        }
                     }
 
                     return (IFileTransferOperation)fileTransferOperation;
@@ -122,7 +125,10 @@ namespace Torritix.Asimov.Transfer
         /// <returns></returns>
         public Task<IReadOnlyList<ITransferOperation>> GetOperationListAsync()
         {
-            return Task.FromResult((IReadOnlyList<ITransferOperation>)this._fileTransferOperations.AsReadOnly());
+            lock (this._fileTransferOperations)
+            {
+                return Task.FromResult((IReadOnlyList<ITransferOperation>)this._fileTransferOperations.ToList().AsReadOnly());
+            }
         }
 
         #endregion IFileTransferManager implementation
@@ -228,7 +234,7 @@ namespace Torritix.Asimov.Transfer
         /// <returns></returns>
         private BITSFileTransferOperation SelectTransferOperationByJob(BitsJob job)
         {
-            var op = this._fileTransferOperations.FirstOrDefault(o => o.Guid == job.JobId);
+            var op = this.GetOperationListAsync().Result.FirstOrDefault(o => o.Guid == job.JobId);
 
             if (op != null)
             {
@@ -309,7 +315,11 @@ namespace Torritix.Asimov.Transfer
                 }
                 catch (Exception)
                 {
-                    kvp.Value.Cancel();
+                    // A job that cannot be read is cancelled only when its name says it is one of ours.
+                    if (kvp.Value.DisplayName.StartsWith(Literals.ASIMOV_LITERAL + JOB_NAME_SEPERATOR))
+                    {
+                        kvp.Value.Cancel();
+                    }
                 }
             }
         }
@@ -336,7 +346,7 @@ namespace Torritix.Asimov.Transfer
         /// <param name="e">The <see cref="ElapsedEventArgs"/> instance containing the event data.</param>
         private void UpdateJobTimerCallback(object sender, ElapsedEventArgs e)
         {
-            foreach (var item in this._fileTransferOperations)
+            foreach (var item in this.GetOperationListAsync().Result)
             {
                 var bitsTransferOperation = item as BITSFileTransferOperation;
 
@@ -356,7 +366,9 @@ namespace Torritix.Asimov.Transfer
         /// </summary>
         public void Dispose()
         {
-            foreach (var operation in this._fileTransferOperations)
+            this._updateJobTimer?.Dispose();
+
+            foreach (var operation in this.GetOperationListAsync().Result)
             {
                 operation.Cancel();
             }

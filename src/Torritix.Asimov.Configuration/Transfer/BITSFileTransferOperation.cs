@@ -427,8 +427,10 @@ namespace Torritix.Asimov.Transfer
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                this._exception = ex;
+                SetAndRaiseStatusChange(TransferOperationStatus.Failed);
             }
         }
 
@@ -511,7 +513,13 @@ namespace Torritix.Asimov.Transfer
 
                 foreach (AuthenticationScheme scheme in schemes)
                 {
-                    NetworkCredential credential = this._proxy.Credentials.GetCredential(this.RemoteUri, scheme.ToString());
+                    NetworkCredential credential = this._proxy.Credentials.GetCredential(this._proxy.Address, scheme.ToString());
+
+                    if (credential == null)
+                    {
+                        continue;
+                    }
+
                     string userName = string.IsNullOrEmpty(credential.Domain) ? credential.UserName : credential.Domain + "\\" + credential.UserName;
 
                     proxyCredentials = new BitsCredentials
@@ -528,7 +536,7 @@ namespace Torritix.Asimov.Transfer
                 return;
             }
 
-            this._bitsJob.ProxySettings = new ProxySettings(ProxyUsage.NoProxy, null, null);
+            this._bitsJob.ProxySettings = new ProxySettings(ProxyUsage.Preconfig, null, null);
         }
 
         /// <summary>
