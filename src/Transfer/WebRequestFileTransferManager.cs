@@ -70,14 +70,17 @@ namespace Torritix.Asimov.Transfer
 
         public Task<IReadOnlyList<ITransferOperation>> GetOperationListAsync()
         {
-            return Task.FromResult<IReadOnlyList<ITransferOperation>>(this._webReqOperations.AsReadOnly());
+            lock (this._operationsLock)
+            {
+                return Task.FromResult<IReadOnlyList<ITransferOperation>>(new List<IFileTransferOperation>(this._webReqOperations).AsReadOnly());
+            }
         }
         #endregion
 
         #region "IDisposable Members"
         public void Dispose()
         {
-            foreach (var op in this._webReqOperations)
+            foreach (var op in this.GetOperationListAsync().Result)
             {
                 op.Cancel();
             }

@@ -246,6 +246,7 @@ namespace Torritix.Asimov.Transfer
 
                     int retrivedBytes = 0;
 
+                    using (responseStream)
                     using (var output = File.Open(_localTempPath, fileMode))
                     {
                         var buffer = new byte[STREAM_READ_BUFFER_SIZE];
@@ -500,6 +501,7 @@ namespace Torritix.Asimov.Transfer
                     catch (Exception ex)
                     {
                         ReportTransferStatusFailed("Failed to start download operation" ," WEB-FTO-04", ex);
+                        return;
                     }
 
                     _request = CreateRequest();
