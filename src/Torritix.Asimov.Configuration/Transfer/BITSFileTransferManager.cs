@@ -234,7 +234,12 @@ namespace Torritix.Asimov.Transfer
         /// <returns></returns>
         private BITSFileTransferOperation SelectTransferOperationByJob(BitsJob job)
         {
-            var op = this.GetOperationListAsync().Result.FirstOrDefault(o => o.Guid == job.JobId);
+            IFileTransferOperation op;
+
+            lock (this._fileTransferOperations)
+            {
+                op = this._fileTransferOperations.FirstOrDefault(o => o.Guid == job.JobId);
+            }
 
             if (op != null)
             {
