@@ -246,7 +246,6 @@ namespace Torritix.Asimov.Transfer
 
                     int retrivedBytes = 0;
 
-                    using (responseStream)
                     using (var output = File.Open(_localTempPath, fileMode))
                     {
                         var buffer = new byte[STREAM_READ_BUFFER_SIZE];
