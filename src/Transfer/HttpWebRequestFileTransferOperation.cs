@@ -133,15 +133,15 @@ namespace Torritix.Asimov.Transfer
             }
             else if (remoteUrl.StartsWith("ftp://"))
             {
-                var objFTPWAbRequest = (FtpWebRequest)WebRequest.Create(_url);
-                objFTPWAbRequest.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
-                objFTPWAbRequest.Timeout = FtpWebRequestTimeOut;
-                objFTPWAbRequest.Method = "SIZE";
+                var objFTPWebRequest = (FtpWebRequest)WebRequest.Create(_url);
+                objFTPWebRequest.CachePolicy = new System.Net.Cache.RequestCachePolicy(System.Net.Cache.RequestCacheLevel.NoCacheNoStore);
+                objFTPWebRequest.Timeout = FtpWebRequestTimeOut;
+                objFTPWebRequest.Method = "SIZE";
                 if (proxy != null)
                 {
-                    objFTPWAbRequest.Proxy = proxy;
+                    objFTPWebRequest.Proxy = proxy;
                 }
-                var objResponse = (FtpWebResponse)objFTPWAbRequest.GetResponse();
+                var objResponse = (FtpWebResponse)objFTPWebRequest.GetResponse();
                 FtpContentLength = objResponse.ContentLength;
                 objResponse.Close();
             }
@@ -240,9 +240,9 @@ namespace Torritix.Asimov.Transfer
                 {
                     objFileWebRequest.Proxy = webProxy;
                 }
-                using (var objHttpWebResponse = (FileWebResponse)objFileWebRequest.GetResponse())
+                using (var objFileWebResponse = (FileWebResponse)objFileWebRequest.GetResponse())
                 {
-                    using (var objStream = objHttpWebResponse.GetResponseStream())
+                    using (var objStream = objFileWebResponse.GetResponseStream())
                     {
                         segment.SegmentStream = objStream;
                         this.WriteToFile(segment);
@@ -287,9 +287,9 @@ namespace Torritix.Asimov.Transfer
                 {
                     objFTPWebRequest.Proxy = webProxy;
                 }
-                using (var objHttpWebResponse = (FtpWebResponse)objFTPWebRequest.GetResponse())
+                using (var objFtpWebResponse = (FtpWebResponse)objFTPWebRequest.GetResponse())
                 {
-                    using (var objStream = objHttpWebResponse.GetResponseStream())
+                    using (var objStream = objFtpWebResponse.GetResponseStream())
                     {
                         segment.SegmentStream = objStream;
                         this.WriteToFile(segment);

@@ -140,7 +140,7 @@ namespace Torritix.Asimov.Transfer
         /// </summary>
         /// <param name="ender">The sender.</param>
         /// <param name="e">The <see cref="BitsInterfaceNotificationEventArgs"/> instance containing the event data.</param>
-        private void BITS_OnInterfaceError(object ender, BitsInterfaceNotificationEventArgs e)
+        private void BITS_OnInterfaceError(object sender, BitsInterfaceNotificationEventArgs e)
         {
             var op = SelectTransferOperationByJob(e.Job);
 

@@ -19,7 +19,7 @@ namespace Torritix.Asimov.Transfer
         #region Variables
 
         // Manager for HTTP and HTTPS transfers
-        private BITSFileTransferManager _bitsManagers;
+        private BITSFileTransferManager _bitsManager;
 
         // Manager for SMB and FTP transfers
         private WebRequestFileTransferManager _webRequestManager;
@@ -41,9 +41,9 @@ namespace Torritix.Asimov.Transfer
                 throw new ArgumentException("Invalid argument.");
             }
 
-            this._bitsManagers = new BITSFileTransferManager(appID);
+            this._bitsManager = new BITSFileTransferManager(appID);
 
-            this._bitsManagers.Initialize();
+            this._bitsManager.Initialize();
 
             this._webRequestManager = new WebRequestFileTransferManager(appID);
         }
@@ -140,7 +140,7 @@ namespace Torritix.Asimov.Transfer
             {
                 case ProtocolMapper.ProtocolType.HTTP:
                 case ProtocolMapper.ProtocolType.HTTPS:
-                    return this._bitsManagers.CreateOperationAsync(objRemoteUri, strFullPathLocal, objProgress);
+                    return this._bitsManager.CreateOperationAsync(objRemoteUri, strFullPathLocal, objProgress);
 
                 case ProtocolMapper.ProtocolType.SMB:
                 case ProtocolMapper.ProtocolType.FTP:
@@ -159,7 +159,7 @@ namespace Torritix.Asimov.Transfer
         public async Task<IReadOnlyList<ITransferOperation>> GetOperationListAsync()
         {
             var fileTransferOperationList = new List<ITransferOperation>();
-            var bitsTransferOperations = await this._bitsManagers.GetOperationListAsync();
+            var bitsTransferOperations = await this._bitsManager.GetOperationListAsync();
 
             fileTransferOperationList.AddRange(bitsTransferOperations);
 
@@ -181,7 +181,7 @@ namespace Torritix.Asimov.Transfer
         {
             try
             {
-                this._bitsManagers.Dispose();
+                this._bitsManager.Dispose();
 
                 this._webRequestManager.Dispose();
             }

@@ -256,12 +256,12 @@ namespace Torritix.Asimov.Transfer
         {
             Logger.Info($"Determining the number of segment. Content length is : {fileSize} bytes");
 
-            long singamentSizetoDownLoad = DetermineSingleSegmentSize(fileSize);
-            var numberOfSegment = fileSize / singamentSizetoDownLoad;
-            var remainder = fileSize % singamentSizetoDownLoad;
+            long segmentSizeToDownload = DetermineSingleSegmentSize(fileSize);
+            var numberOfSegment = fileSize / segmentSizeToDownload;
+            var remainder = fileSize % segmentSizeToDownload;
 
             _startPosition = 0;
-            _endPosition = singamentSizetoDownLoad - 1;
+            _endPosition = segmentSizeToDownload - 1;
             _segments = new List<HttpWebResponseSegment>();
 
             if (!downLoader.IsChunkDownloadSupported)
@@ -277,7 +277,7 @@ namespace Torritix.Asimov.Transfer
                 var segment = new HttpWebResponseSegment { StartPosition = _startPosition, EndPosition = _endPosition };
                 _segments.Add(segment);
                 _startPosition = _endPosition + 1;
-                _endPosition += singamentSizetoDownLoad;
+                _endPosition += segmentSizeToDownload;
             }
 
             if (remainder > 0)
