@@ -82,7 +82,7 @@ namespace Torritix.Asimov.Transfer
         {
             get
             {
-                if (Convert.ToString(_res?.Headers["Accept-Ranges"]) != "bytes")
+                if (_res?.Headers["Accept-Ranges"] != "bytes")
                 {
                     return false;
                 }
@@ -129,7 +129,7 @@ namespace Torritix.Asimov.Transfer
                 {
                     objFileWebRequest.Proxy = proxy;
                 }
-                _res = (FileWebResponse)objFileWebRequest.GetResponse();
+                _res = objFileWebRequest.GetResponse();
             }
             else if (remoteUrl.StartsWith("ftp://"))
             {
@@ -154,7 +154,7 @@ namespace Torritix.Asimov.Transfer
                 {
                     objHttpWebRequest.Proxy = proxy;
                 }
-                _res = (HttpWebResponse) objHttpWebRequest.GetResponse();
+                _res = objHttpWebRequest.GetResponse();
             }
 
             try

@@ -30,8 +30,7 @@ namespace Torritix.Asimov.Transfer
                 return null;
             }
 
-            WebResponse response = null;
-            response = await (this._request as FileWebRequest).GetResponseAsync().ConfigureAwait(false);
+            WebResponse response = await this._request.GetResponseAsync().ConfigureAwait(false);
 
             if (response == null)
             {

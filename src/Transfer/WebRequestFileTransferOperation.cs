@@ -234,7 +234,7 @@ namespace Torritix.Asimov.Transfer
                     FileMode fileMode;
                     // if the file is SMB, this is may be the retry request for the download operation when file has changed on the remote location during the transfer.
                     // In that case, remote file may have been changed, and we should delete the older version to restart the download operation.
-                    if (((this is SMBFileTransferOperation)) || prevTotalSize != TotalBytesToTransfer)
+                    if (this is SMBFileTransferOperation || prevTotalSize != TotalBytesToTransfer)
                     {
                         fileMode = FileMode.Create;
                         BytesTransferred = 0;
@@ -504,10 +504,10 @@ namespace Torritix.Asimov.Transfer
                     }
 
                     _request = CreateRequest();
-                    System.Threading.Tasks.Task.Run(new Func<Task>(() =>
+                    Task.Run(() =>
                     {
                         return DownloadAsync();
-                    }));
+                    });
                 }
             }
         }

@@ -130,7 +130,7 @@ namespace Torritix.Asimov.Transfer
 
                         CancelDownload();
 
-                        return webExceptionStatus = WebExceptionStatus.RequestCanceled;
+                        return WebExceptionStatus.RequestCanceled;
                     }
 
                     if (isLocalFileSystem)
@@ -159,7 +159,7 @@ namespace Torritix.Asimov.Transfer
 
                 if (StopDownload)
                 {
-                    return webExceptionStatus = WebExceptionStatus.RequestCanceled;
+                    return WebExceptionStatus.RequestCanceled;
                 }
             }
             catch (WebException webex)
