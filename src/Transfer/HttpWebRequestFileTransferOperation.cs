@@ -12,7 +12,7 @@ namespace Torritix.Asimov.Transfer
     /// </summary>
     public class HttpWebRequestFileTransferOperation : IDisposable
     {
-        #region Internal/Provate Member Variables
+        #region Internal/Private Member Variables
 
         /// <summary>
         /// To avoid dead lock, the Output file stream object is created in the constructor.
@@ -55,7 +55,7 @@ namespace Torritix.Asimov.Transfer
         private readonly long FtpContentLength;
         #endregion
 
-        #region Internal/Provate Member Variable Accessors
+        #region Internal/Private Member Variable Accessors
 
         internal bool Stop
         {
@@ -169,7 +169,7 @@ namespace Torritix.Asimov.Transfer
         }
         #endregion
 
-        #region "Public \"
+        #region "Public Methods"
 
         /// <summary>
         /// Method to download the stream.

@@ -7,7 +7,7 @@ namespace Torritix.Asimov.Transfer
 {
     internal class SMBFileTransferOperation : WebRequestFileTransferOperation
     {
-        #region "Constuctors"
+        #region "Constructors"
         public SMBFileTransferOperation(Uri remoteUri, string localPathName, string appID) : base(remoteUri, localPathName, appID)
         {
             if (remoteUri.Scheme != Uri.UriSchemeFile)

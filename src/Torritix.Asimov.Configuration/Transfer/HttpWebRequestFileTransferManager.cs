@@ -312,7 +312,7 @@ namespace Torritix.Asimov.Transfer
             }
         }
 
-        #region Conatants
+        #region Constants
 
         private const int _50MB = 52428800;
         private const int _15MB = 15728640;
