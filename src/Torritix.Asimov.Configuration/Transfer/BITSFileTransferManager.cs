@@ -138,7 +138,7 @@ namespace Torritix.Asimov.Transfer
         /// <summary>
         /// Bits the on interface error.
         /// </summary>
-        /// <param name="ender">The sender.</param>
+        /// <param name="sender">The sender.</param>
         /// <param name="e">The <see cref="BitsInterfaceNotificationEventArgs"/> instance containing the event data.</param>
         private void BITS_OnInterfaceError(object sender, BitsInterfaceNotificationEventArgs e)
         {
